@@ -1,0 +1,9 @@
+namespace ZentaZo.Services;
+
+public enum ServiceState
+{
+    Stopped,
+    Starting,
+    Running,
+    Error,
+}

@@ -1,0 +1,9 @@
+namespace ZentaZo.ViewModels;
+
+public enum CameraStreamState
+{
+    Disconnected,
+    Connecting,
+    Live,
+    Error,
+}
