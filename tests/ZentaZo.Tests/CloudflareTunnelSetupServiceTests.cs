@@ -57,10 +57,4 @@ public class CloudflareTunnelSetupServiceTests
             new CloudflareTunnelSetupService().CreateOrReuseTunnelAsync(Cloudflared, "retail1pc", _progress));
         Assert.Contains("cloudflared tunnel login", ex.Message);
     }
-
-    /// <summary>Reports on the caller's thread, so the lines are all there when the call returns.</summary>
-    private sealed class SyncProgress(Action<string> report) : IProgress<string>
-    {
-        public void Report(string value) => report(value);
-    }
 }

@@ -50,3 +50,9 @@ internal static class TestSupport
         }
     }
 }
+
+/// <summary>Reports on the caller's thread, so the lines are all there when the call returns.</summary>
+internal sealed class SyncProgress(Action<string> report) : IProgress<string>
+{
+    public void Report(string value) => report(value);
+}

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -77,26 +76,12 @@ namespace ZentaZo.Services
         /// <summary>Runs cloudflared to the end; returns its stdout, throws with its last line when it fails.</summary>
         private static async Task<string> RunAsync(string exe, IProgress<string>? progress, params string[] args)
         {
-            var psi = new ProcessStartInfo
-            {
-                FileName               = exe,
-                UseShellExecute        = false,
-                CreateNoWindow         = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError  = true,
-            };
-            foreach (var arg in args)
-                psi.ArgumentList.Add(arg);
-
             var stdout = new StringBuilder();
             string lastLine = "";
-            using var proc = new Process { StartInfo = psi };
-            proc.OutputDataReceived += (_, e) => OnLine(e.Data, true);
-            proc.ErrorDataReceived  += (_, e) => OnLine(e.Data, false);
+            using var proc = ProcessManagerService.CreateProcess(exe, args, line => OnLine(line, true), line => OnLine(line, false));
 
-            void OnLine(string? line, bool isStdout)
+            void OnLine(string line, bool isStdout)
             {
-                if (line == null) return;
                 lock (stdout)
                 {
                     if (isStdout) stdout.AppendLine(line);

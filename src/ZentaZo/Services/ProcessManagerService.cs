@@ -181,7 +181,7 @@ namespace ZentaZo.Services
 
         // ── Helpers ───────────────────────────────────────────────────────────
 
-        private static Process CreateProcess(string exe, IEnumerable<string> args,
+        internal static Process CreateProcess(string exe, IEnumerable<string> args,
             Action<string> onOutput, Action<string> onError)
         {
             var psi = new ProcessStartInfo
