@@ -38,7 +38,7 @@ namespace ZentaZo.Services
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Select(u => u.Address)
                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))
-                .GroupBy(a => string.Join('.', a.GetAddressBytes().Take(3)))
+                .GroupBy(Subnet)
                 .Select(g => g.First())
                 .ToList();
 
@@ -49,7 +49,7 @@ namespace ZentaZo.Services
                 return new IPAddress(b);
             })).ToList();
 
-            progress?.Report($"Scanning {hosts.Count} addresses on {string.Join(", ", locals.Select(a => Subnet(a)))}…");
+            progress?.Report($"Scanning {hosts.Count} addresses on {string.Join(", ", locals.Select(Subnet))}…");
 
             using var cts = new CancellationTokenSource(timeout);
             var sweep = Task.WhenAll(hosts.Select(h => AcceptsRtspAsync(h, cts.Token)));
