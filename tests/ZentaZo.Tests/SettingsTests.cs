@@ -35,13 +35,13 @@ public class SettingsTests
     public void MediaMtxConfigHoldsOnlyEnabledCameras()
     {
         var settings = new AppSettings { MediaMtxConfigPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "mediamtx.yml") };
-        settings.Cameras.Add(new CameraEntry { Name = "door", IpAddress = "10.1.2.3", RtspPath = "live", Username = "admin", Password = "pw" });
+        settings.Cameras.Add(new CameraEntry { Name = "door", IpAddress = "10.1.2.3", RtspPath = "live", Username = "admin", Password = "p@ss:w/rd" });
         settings.Cameras.Add(new CameraEntry { Name = "yard", IpAddress = "10.1.2.4", IsEnabled = false });
         var writer = new MediaMtxConfigWriter();
 
         writer.WriteMediaMtxConfig(settings);
         string yml = File.ReadAllText(settings.MediaMtxConfigPath);
-        Assert.Contains("  door:\n    source: rtsp://admin:pw@10.1.2.3:554/live\n", yml.ReplaceLineEndings("\n"));
+        Assert.Contains("  door:\n    source: rtsp://admin:p%40ss%3Aw%2Frd@10.1.2.3:554/live\n", yml.ReplaceLineEndings("\n"));
         Assert.DoesNotContain("yard", yml);
         Assert.DoesNotContain("all: {}", yml);
 

@@ -38,7 +38,7 @@ namespace ZentaZo.Models
             {
                 string path = RtspPath.StartsWith('/') ? RtspPath : "/" + RtspPath;
                 if (!string.IsNullOrWhiteSpace(Username))
-                    return $"rtsp://{Username}:{Password}@{IpAddress}:{RtspPort}{path}";
+                    return $"rtsp://{Uri.EscapeDataString(Username)}:{Uri.EscapeDataString(Password ?? "")}@{IpAddress}:{RtspPort}{path}";
                 return $"rtsp://{IpAddress}:{RtspPort}{path}";
             }
         }
