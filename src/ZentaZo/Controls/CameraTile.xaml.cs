@@ -78,7 +78,8 @@ public partial class CameraTile : UserControl
 
     private void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
-        if (_vm == null || _isPlaceholderNav)
+        // A navigation cut short by a newer one (placeholder or stream) says nothing about the stream.
+        if (_vm == null || _isPlaceholderNav || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
             return;
 
         if (e.IsSuccess)
