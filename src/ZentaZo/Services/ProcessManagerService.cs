@@ -16,7 +16,7 @@ namespace ZentaZo.Services
         }
         public ServiceState State   { get; }
         public string        Message { get; }
-        }
+    }
 
     public class ProcessManagerService : IDisposable
     {
